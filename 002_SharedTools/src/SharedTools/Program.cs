@@ -1,0 +1,9 @@
+namespace SharedTools
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}
