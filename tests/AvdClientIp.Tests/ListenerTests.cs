@@ -19,28 +19,29 @@ namespace AvdClientIp.Tests
                 return key?.GetValue(name) as string;
         }
 
-        // The listener, the agent's two entries for one logon, and the user's Volatile Environment key.
-        private static (MonoProcess Listener, DateTime Before, DateTime After) Logon(string upn, string sid, string address)
+        // The listener, the agent's two entries for one logon and the user's Volatile Environment key:
+        // the listener's output once it has logged doneLine (or after the bounded wait of PressKey) and ended.
+        private static (string Output, DateTime Before, DateTime After) Logon(string upn, string sid, string address, string doneLine = null)
         {
             string eventLog = MonoProcess.TempFolder();
             var listener = MonoProcess.StartListener(eventLog);
             DateTime before = DateTime.UtcNow;
             var agent = MonoProcess.Run("RdAgent.exe", $"{upn} {sid} {address}", eventLog);
-            Assert.True(agent.ExitCode == 0, agent.Output);
-            Assert.True(Guid.TryParse(agent.Output.Trim(), out _), agent.Output);
-            return (listener, before, DateTime.UtcNow);
+            DateTime after = DateTime.UtcNow;
+            bool done = doneLine == null || listener.WaitFor(doneLine, 30);
+            listener.PressKey();
+            Assert.True(agent.ExitCode == 0 && Guid.TryParse(agent.Output.Trim(), out _), agent.Output);
+            Assert.True(done, listener.Output);
+            return (listener.Output, before, after);
         }
 
         [Fact]
         public void Ipv4LogonIsStoredInTheUsersVolatileEnvironment()
         {
             string sid = NewSid();
-            var (listener, before, after) = Logon("jane.doe@contoso.test", sid, "203.0.113.7");
-            bool done = listener.WaitFor("jane.doe@contoso.test: 203.0.113.7 - Done", 30);
-            listener.PressKey();
-            Assert.True(done, listener.Output);
+            var (output, before, after) = Logon("jane.doe@contoso.test", sid, "203.0.113.7", "jane.doe@contoso.test: 203.0.113.7 - Done");
 
-            Assert.Contains("Logon from IP 203.0.113.7", listener.Output);
+            Assert.Contains("Logon from IP 203.0.113.7", output);
             Assert.Equal("203.0.113.7", ReadVolatile(sid, "ClientIpValue"));
             string utc = ReadVolatile(sid, "ClientIpUTC");
             DateTime time = DateTime.Parse(utc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
@@ -57,12 +58,9 @@ namespace AvdClientIp.Tests
             try
             {
                 string sid = NewSid();
-                var (listener, _, _) = Logon("hidden.user@contoso.test", sid, "198.51.100.20");
-                bool done = listener.WaitFor("*********: 198.51.100.20 - Done", 30);
-                listener.PressKey();
-                Assert.True(done, listener.Output);
+                var (output, _, _) = Logon("hidden.user@contoso.test", sid, "198.51.100.20", "*********: 198.51.100.20 - Done");
 
-                Assert.DoesNotContain("hidden.user", listener.Output);
+                Assert.DoesNotContain("hidden.user", output);
                 Assert.Equal("198.51.100.20", ReadVolatile(sid, "ClientIpValue"));
             }
             finally
@@ -75,11 +73,9 @@ namespace AvdClientIp.Tests
         public void AnAddressThatIsNotIpv4IsNotStored()
         {
             string sid = NewSid();
-            var (listener, _, _) = Logon("v6.user@contoso.test", sid, "2001:db8::15");
-            listener.WaitFor("Logon from IP", 5);
-            listener.PressKey();
+            var (output, _, _) = Logon("v6.user@contoso.test", sid, "2001:db8::15");
 
-            Assert.DoesNotContain("Logon from IP", listener.Output);
+            Assert.DoesNotContain("Logon from IP", output);
             Assert.Null(ReadVolatile(sid, "ClientIpValue"));
         }
     }

@@ -63,7 +63,7 @@ namespace AvdClientIp.Tests
         public static MonoProcess StartListener(string eventLogFolder)
         {
             var listener = new MonoProcess("script", $"-qfec \"mono '{Path.Combine(Bin, "AvdClientIp.exe")}'\" /dev/null", eventLogFolder);
-            listener.WaitFor("AvdClientIp is running. Press a key to exit.", 30);
+            Assert.True(listener.WaitFor("AvdClientIp is running. Press a key to exit.", 30), listener.Output);
             return listener;
         }
 
@@ -78,9 +78,11 @@ namespace AvdClientIp.Tests
             return true;
         }
 
-        // Ends the listener with a key; Mono writes its registry to disk at exit.
+        // Ends the listener with a key, once Mono has written its registry changes to disk (about 3 s after they
+        // are made; at exit the finalizer's exception may come first).
         public void PressKey()
         {
+            Thread.Sleep(4000);
             _process.StandardInput.Write("x");
             _process.StandardInput.Flush();
             if (!_process.WaitForExit(15_000)) _process.Kill();
