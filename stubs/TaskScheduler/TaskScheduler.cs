@@ -89,8 +89,8 @@ namespace Microsoft.Win32.TaskScheduler
 
     public class TaskSettings
     {
-        public bool DisallowStartIfOnBatteries { get; set; } = true;
-        public TimeSpan ExecutionTimeLimit { get; set; } = TimeSpan.FromDays(3);
+        public bool DisallowStartIfOnBatteries { get; set; }
+        public TimeSpan ExecutionTimeLimit { get; set; }
         public int RestartCount { get; set; }
         public TimeSpan RestartInterval { get; set; }
     }
