@@ -136,7 +136,7 @@ namespace AvdClientIp
             {
                 int jsonStart = inputString.IndexOf('{');
                 int endPos = inputString.Length - 1;
-                string dataString = inputString.Substring(jsonStart, inputString.Length - jsonStart - (inputString.Length - endPos));
+                string dataString = inputString.Substring(jsonStart, endPos - jsonStart);
                 var connection = JsonConvert.DeserializeObject<ConnectionActivity>(dataString);
 
                 if (connection != null && String.Equals(connection.Attributes.ActivityType, "ConnectionActivity",
@@ -144,8 +144,7 @@ namespace AvdClientIp
                         connection.Attributes.CheckpointName, "ShortpathPublicRemoteCandidatesReceived",
                         StringComparison.CurrentCultureIgnoreCase))
                 {
-                    ExpandoObject result = JsonConvert.DeserializeObject<ExpandoObject>(connection.Attributes.json);
-                    IDictionary<string, object> dictionary = result;
+                    IDictionary<string, object> dictionary = JsonConvert.DeserializeObject<ExpandoObject>(connection.Attributes.json);
                     if (dictionary.TryGetValue("interfaces", out object dictionaryResult))
                     {
                         var interfaceDictionary = (IDictionary<string, object>) dictionaryResult;
@@ -180,11 +179,10 @@ namespace AvdClientIp
                 {
                     int jsonStart = inputString.IndexOf('{');
                     int endPos = inputString.Length - 1;
-                    string dataString = inputString.Substring(jsonStart, inputString.Length - jsonStart - (inputString.Length - endPos));
-                    ExpandoObject result = JsonConvert.DeserializeObject<ExpandoObject>(dataString);
+                    string dataString = inputString.Substring(jsonStart, endPos - jsonStart);
+                    IDictionary<string, object> dictionary = JsonConvert.DeserializeObject<ExpandoObject>(dataString);
                     
                     if (Config.Debug)  LogWriter.Debug("Getting dataString for identities: " + dataString);
-                    IDictionary<string, object> dictionary = result;
 
                     // find users
                     var userIdentities = new Dictionary<string,Guid>();
@@ -296,7 +294,7 @@ namespace AvdClientIp
                         .ToList();
                 foreach (var toRemoveConnection in toRemoveConnections)
                 {
-                    _connectionActivities.TryRemove(toRemoveConnection.Key, out ConnectionActivity x);
+                    _connectionActivities.TryRemove(toRemoveConnection.Key, out _);
                 }
 
                 var toRemoveIdentities =
@@ -304,7 +302,7 @@ namespace AvdClientIp
                         .ToList();
                 foreach (var toRemoveIdentity in toRemoveIdentities)
                 {
-                    _identities.TryRemove(toRemoveIdentity.Key, out IdentityFromString x);
+                    _identities.TryRemove(toRemoveIdentity.Key, out _);
                 }
             }
             catch
@@ -325,14 +323,12 @@ namespace AvdClientIp
                     {
                         regBase.SetValue("ClientIpValue", ip);
                         regBase.SetValue("ClientIpUTC", timestamp.ToString("o"));
-                        _connectionActivities.TryRemove(activityId, out ConnectionActivity x);
-                        _identities.TryRemove(activityId, out IdentityFromString x2);
+                        _connectionActivities.TryRemove(activityId, out _);
+                        _identities.TryRemove(activityId, out _);
                         
                         LogWriter.Info(
                             "Found ip-v4 address for user and storing to users registry " + upn + ": " + ip + " - Done");
                         done = true;
-                        x = null;
-                        x2 = null;
                     }
                     else
                     {
