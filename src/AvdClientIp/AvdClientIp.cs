@@ -24,10 +24,10 @@ namespace AvdClientIp
         
         private static readonly string TaskName = "SYDELIX-AVD-ClientIP";
 
-        public static string testString =
+        public static string sampleIdentityEntry =
             "Storing current state: ≤{\"f21869e3-2dfe-4ec2-bb9f-ca13498b0000\":\"admin.user@tenant.example\",\"2\":\"2f2bcede-e96b-44a9-abe8-c959aa020000\",\"admin.user@tenant.example\":\"2f2bcede-e96b-44a9-abe8-c959aa020000\",\"S-1-5-21-3891203994-3834254522-2415572436-7601\":\"2f2bcede-e96b-44a9-abe8-c959aa020000\",\"c411d40a-a329-44d5-bfbe-185cbfea0000\":\"admin.user@tenant.example\",\"2f2bcede-e96b-44a9-abe8-c959aa020000\":\"admin.user@tenant.example\",\"S-1-5-21-3891203994-3834254522-2415572436-7601UserIdentity\":\"{\\\"UserPrincipalNameFromToken\\\":\\\"admin.user@tenant.example\\\",\\\"UserPuidFromToken\\\":\\\"00000000-0000-0000-0000-000000000000\\\",\\\"UserAadTenantIdFromToken\\\":\\\"00000000-0000-0000-0000-000000000000\\\"}\",\"5\":\"c411d40a-a329-44d5-bfbe-185cbfea0000\"}≥";
 
-        public static string testString2 =
+        public static string sampleNetworkEntry =
             "RDInfra Diagnostics|1.0.7755.1100_release|OK|2|{\"Attributes\":{\"Type\":\"Checkpoint\",\"Timestamp\":\"2023-10-19T12:52:12.1878410Z\",\"ActivityType\":\"ConnectionActivity\",\"CheckpointName\":\"ShortpathPublicRemoteCandidatesReceived\",\"json\":\"{ \\\"interfaces\\\": { \\\"[2001:db8::1]:54062\\\": { \\\"estimate\\\": \\\"UDP FAIL. Very likely FAIL.\\\", \\\"estimateCode\\\": \\\"FXXX\\\"}, \\\"192.168.2.167:54063\\\": { \\\"stun\\\": [ \\\"203.0.113.10:54063\\\"], \\\"coneShapedNat\\\": true, \\\"turn\\\": [ \\\"20.202.8.227:52179\\\"], \\\"estimate\\\": \\\"UDP OK. NAT indeterminate. Cannot predict success.\\\", \\\"estimateCode\\\": \\\"SUXT\\\"}}, \\\"hasStun\\\": true, \\\"hasTurn\\\": true, \\\"hasManual\\\": false, \\\"estimateSuccess\\\": false}\",\"Component\":\"RDStack\",\"RoleInstance\":\"≤≥\",\"ActivityId\":\"2f2bcede-e96b-44a9-abe8-c959aa020000\",\"LamportTimestamp\":\"4879453221\",\"RoleCluster\":\"Unknown\",\"RoleRing\":\"\",\"RoleSlot\":\"Default\",\"RoleVersion\":\"1.0.7755.1100_release\",\"RoleBRSVersion\":null,\"IsInActivityContext\":\"True\",\"ActivityHint\":\"ms-wvd-hp:38a0e9b1-d315-41a9-b119-d0af719e302c\"}}|";
         
         private static void Main(string[] args)
