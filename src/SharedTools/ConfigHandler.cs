@@ -65,13 +65,12 @@ public static class ConfigHandler
 
     public static void StoreConfiguration()
     {
-        var typeOf = typeof(ConfigHandler);
-        SetValuesToRegistry(typeOf);
+        SetValuesToRegistry(typeof(ConfigHandler));
     }
 
-    private static void SetValuesToRegistry(Type typeOf)
+    private static void SetValuesToRegistry(Type configClass)
     {
-        var properties = typeOf.GetProperties();
+        var properties = configClass.GetProperties();
         try
         {
             var regKey = Registry.LocalMachine.OpenSubKey(RegKeyPolicyBase, RegistryKeyPermissionCheck.ReadWriteSubTree)

@@ -34,17 +34,17 @@ public static class LogWriter
     private static void WriteToFile(string message, string category)
     {
         Directory.CreateDirectory(FilePath);
-        var currentDateTime = DateTime.Now.ToString("yyyy.MM.dd-HH:mm:ss:fff").PadRight(24);
-        currentDateTime += category.PadRight(13);
-        currentDateTime += message;
-        var singleLineResult = "";
-        var splittedMessages = currentDateTime.Split('\n');
+        var logEntry = DateTime.Now.ToString("yyyy.MM.dd-HH:mm:ss:fff").PadRight(24);
+        logEntry += category.PadRight(13);
+        logEntry += message;
+        var indent = "";
+        var splittedMessages = logEntry.Split('\n');
         foreach (var msg in splittedMessages)
         {
             try
             {
-                Console.WriteLine(currentDateTime);
-                singleLineResult = "".PadRight(0);
+                Console.WriteLine(logEntry);
+                indent = "";
             }
             catch (Exception)
             {
@@ -73,13 +73,13 @@ public static class LogWriter
                 using var writer = new StreamWriter(FilePath + "\\" + FileName, true);
                 foreach (var msg in splittedMessages)
                 {
-                    writer.WriteLine(singleLineResult + msg);
-                    singleLineResult = "".PadRight(37);
+                    writer.WriteLine(indent + msg);
+                    indent = "".PadRight(37);
                 }
 
                 if (Verbose == false) return;
-                currentDateTime = currentDateTime.Replace("\n", "\n".PadRight(47));
-                Console.WriteLine($"Verbose: {currentDateTime}");
+                logEntry = logEntry.Replace("\n", "\n".PadRight(47));
+                Console.WriteLine($"Verbose: {logEntry}");
             }
             catch (Exception)
             {
